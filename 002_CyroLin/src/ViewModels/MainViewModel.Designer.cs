@@ -1,0 +1,326 @@
+using System.Collections.ObjectModel;
+using CyroLin.Models;
+
+namespace CyroLin.ViewModels;
+
+public partial class MainViewModel : ViewModelBase, System.IDisposable
+{
+    private async System.Threading.Tasks.Task<NetworkStatus> ResolveNetworkStateAsync(
+        System.Threading.Tasks.Task<NetworkStatus> probe, System.Threading.CancellationToken ct)
+    {
+        try
+        {
+            if (!probe.IsCompleted)
+            {
+                using var waitCts = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(ct);
+                await System.Threading.Tasks.Task.WhenAny(probe,
+                    System.Threading.Tasks.Task.Delay(NetworkProbeWait, waitCts.Token));
+                waitCts.Cancel();
+            }
+            if (probe.IsCompletedSuccessfully)
+            {
+                DebugLog($"[Connect] Статус сети для выбора моста: {probe.Result}");
+                return probe.Result;
+            }
+        }
+        catch (System.OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            throw;
+        }
+        catch { /* пробник вышел с ошибкой — берём последний известный статус */ }
+        var last = _networkStatusService.Current;
+        DebugLog($"[Connect] Пробник сети не успел ответить — беру последний известный статус: {last}");
+        return last;
+    }
+    private static System.Collections.Generic.List<CyroLin.Models.ServerConnectionInfo> OrderCandidates(
+        System.Collections.Generic.List<CyroLin.Models.ServerConnectionInfo> batch,
+        CyroLin.Models.LastGoodNodeEntry? lastGood,
+        System.Collections.Generic.IReadOnlyCollection<string> recentlyFailed)
+    {
+        if (batch.Count < 2)
+        {
+            return batch;
+        }
+        string? preferHost = lastGood != null && (System.DateTime.UtcNow - lastGood.SucceededAt).TotalDays <= 7.0
+            ? lastGood.Host
+            : null;
+        if (preferHost == null && recentlyFailed.Count == 0)
+        {
+            return batch;
+        }
+        return System.Linq.Enumerable.ToList(System.Linq.Enumerable.ThenByDescending(System.Linq.Enumerable.OrderBy(batch, delegate (CyroLin.Models.ServerConnectionInfo c)
+        {
+            return (!System.Linq.Enumerable.Contains(recentlyFailed, c.Host)) ? 0 : 1;
+        }), delegate (CyroLin.Models.ServerConnectionInfo c)
+        {
+            return c.Host == preferHost;
+        }));
+    }
+    private async System.Threading.Tasks.Task CacheConnectionInfoAsync(CyroLin.Models.ServerConnectionInfo info, string serverId)
+    {
+        try
+        {
+            CachedConnectionEntry cachedEntry = new CachedConnectionEntry
+            {
+                ServerId = serverId,
+                CachedAt = System.DateTime.UtcNow,
+                Region = info.Region,
+                Host = info.Host,
+                Port = info.Port,
+                PublicKey = info.PublicKey ?? "",
+                PSK = info.PSK ?? "",
+                CoverDomain = info.CoverDomain,
+                PortHoppingEnabled = info.PortHoppingEnabled,
+                PortHopInterval = info.PortHopInterval,
+                WsPort = info.WsPort,
+                WsPath = info.WsPath,
+                CdnHost = info.CdnHost,
+                RealityPublicKey = info.RealityPublicKey,
+                RealityShortId = info.RealityShortId,
+                RealitySni = info.RealitySni,
+                VlessUuid = info.VlessUuid,
+                VlessPort = info.VlessPort,
+                VlessPortAlt = info.VlessPortAlt,
+                WsTlsHost = info.WsTlsHost,
+                WsTlsPort = info.WsTlsPort,
+                WsTlsPath = info.WsTlsPath,
+                BridgeHost = info.BridgeHost,
+                BridgePort = info.BridgePort
+            };
+            await _storage.SaveCachedConnectionAsync(cachedEntry);
+        }
+        catch (System.Exception ex)
+        {
+            DebugLog("[Cache] Failed to save connection info: " + ex.Message);
+        }
+    }
+    private static CyroLin.Models.ServerConnectionInfo CachedEntryToConnectionInfo(CyroLin.Models.CachedConnectionEntry cached)
+    {
+        return new CyroLin.Models.ServerConnectionInfo
+        {
+            Host = cached.Host,
+            Port = cached.Port,
+            Region = cached.Region,
+            PublicKey = cached.PublicKey,
+            PSK = cached.PSK,
+            CoverDomain = cached.CoverDomain,
+            PortHoppingEnabled = cached.PortHoppingEnabled,
+            PortHopInterval = cached.PortHopInterval,
+            WsPort = cached.WsPort,
+            WsPath = cached.WsPath,
+            CdnHost = cached.CdnHost,
+            RealityPublicKey = cached.RealityPublicKey,
+            RealityShortId = cached.RealityShortId,
+            RealitySni = cached.RealitySni,
+            VlessUuid = cached.VlessUuid,
+            VlessPort = ((cached.VlessPort > 0) ? cached.VlessPort : 0),
+            VlessPortAlt = cached.VlessPortAlt,
+            WsTlsHost = cached.WsTlsHost,
+            WsTlsPort = cached.WsTlsPort,
+            WsTlsPath = cached.WsTlsPath,
+            BridgeHost = cached.BridgeHost,
+            BridgePort = cached.BridgePort
+        };
+    }
+    private static bool IsMasterUnreachable(System.Exception ex)
+    {
+        if (ex is System.Net.Http.HttpRequestException)
+        {
+            return true;
+        }
+        if (ex is System.Threading.Tasks.TaskCanceledException)
+        {
+            return true;
+        }
+        if (ex is System.Net.Sockets.SocketException)
+        {
+            return true;
+        }
+        if (ex is System.IO.IOException)
+        {
+            return true;
+        }
+        if (ex is System.OperationCanceledException ex2 && ex2.Message.Contains("cancel", System.StringComparison.OrdinalIgnoreCase))
+        {
+            return true;
+        }
+        return false;
+    }
+    private void ApplyDemoState()
+    {
+        ObservableCollection<ServerInfo> observableCollection = new ObservableCollection<ServerInfo>
+        {
+            new ServerInfo
+            {
+                Id = "nl",
+                Name = "Нидерланды",
+                Country = "Нидерланды",
+                CountryCode = "nl",
+                Ping = 38
+            },
+            new ServerInfo
+            {
+                Id = "de",
+                Name = "Германия",
+                Country = "Германия",
+                CountryCode = "de",
+                Ping = 44
+            },
+            new ServerInfo
+            {
+                Id = "pl",
+                Name = "Польша",
+                Country = "Польша",
+                CountryCode = "pl",
+                Ping = 47
+            },
+            new ServerInfo
+            {
+                Id = "fi",
+                Name = "Финляндия",
+                Country = "Финляндия",
+                CountryCode = "fi",
+                Ping = 152
+            },
+            new ServerInfo
+            {
+                Id = "se",
+                Name = "Швеция",
+                Country = "Швеция",
+                CountryCode = "se",
+                Ping = 61
+            },
+            new ServerInfo
+            {
+                Id = "tr",
+                Name = "Турция",
+                Country = "Турция",
+                CountryCode = "tr",
+                Ping = 283
+            }
+        };
+        Servers = observableCollection;
+        FilteredServers = new ObservableCollection<ServerInfo>(observableCollection);
+        ServersLoaded = true;
+        IsLicenseActivated = true;
+        IsStartupInitializationComplete = true;
+        NetworkStatus = NetworkStatus.Online;
+        ServerInfo serverInfo = observableCollection[0];
+        SelectedServer = serverInfo;
+        CurrentServerName = serverInfo.Name;
+        CurrentServerFlag = serverInfo.CountryCode;
+        CurrentPing = _loc["Home_Quality_Excellent"];
+        _startWithSystem = true;
+        _connectOnStart = true;
+        _killSwitchEnabled = false;
+        LicenseStatusText = _loc["License_Active"];
+        LicenseTypeText = _loc["License_TypePermanent"];
+        LicenseRemainingText = string.Format(_loc["License_DaysLeft"], 23);
+        LicenseRemainingFraction = 0.7666666666666667;
+        LicenseExpiresText = string.Format(_loc["License_Until"], "22.11.2026");
+        LicenseDevicesText = string.Format(_loc["License_DevicesFormat"], 1, 3);
+        SubscriptionStatusText = string.Format(_loc["Sub_DaysFormat"], 23);
+        ShowReferral = true;
+        ReferralLink = "https://t.me/demo_bot?start=ref_demo";
+        ReferralHelpText = string.Format(_loc["Referral_Help"], 7, 3);
+        DailyTrafficText = string.Format(_loc["Traffic_DailyUsed"], "845 МБ");
+        MonthlyTrafficText = string.Format(_loc["Traffic_MonthlyUsed"], "12,4 ГБ");
+        TotalTrafficText = string.Format(_loc["Traffic_TotalUsed"], "48,1 ГБ");
+        CurrentVersionText = string.Format(_loc["Update_CurrentVersion"], _updateService.CurrentVersion.ToString(3));
+        if (DebugHooks.Connected)
+        {
+            ConnectionStatus = ConnectionStatus.Connected;
+            IsProtected = true;
+            StatusText = _loc["Home_StatusConnected"];
+            ConnectButtonText = _loc["Home_DisconnectVpn"];
+            TrayConnectionText = _loc["Tray_Disconnect"];
+            ConnectionTime = "00:12:38";
+            DownloadSpeed = "2,4 МБ/с";
+            UploadSpeed = "310 КБ/с";
+            SessionTrafficText = string.Format(_loc["Traffic_SessionUsed"], "184 МБ");
+        }
+        else
+        {
+            StatusText = _loc["Home_StatusDisconnected"];
+            ConnectButtonText = _loc["Home_ConnectVpn"];
+            SessionTrafficText = string.Empty;
+        }
+        int? startTab = DebugHooks.StartTab;
+        if (startTab.HasValue)
+        {
+            int num = startTab.GetValueOrDefault();
+            SelectedTabIndex = num;
+        }
+    }
+
+	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+	private int _selectedTabIndex;
+
+	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+	private bool _isStartupInitializationComplete;
+
+	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+	private string _statusText;
+
+	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+	private string _currentServerName = "";
+
+	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+	private string _currentServerFlag = "";
+
+	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+	private string _currentIp = "—";
+
+	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+	private string _currentPing = "";
+
+	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+	private string _downloadSpeed;
+
+	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+	private string _uploadSpeed;
+
+	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+	private string _currentProtocol;
+
+	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+	private string _connectionTime;
+
+	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+	[CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(ShowFullyProtected))]
+	[CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(ShowLatestVersion))]
+	private bool _isProtected;
+
+	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+	[CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(ShowFullyProtected))]
+	[CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(ShowConnectivityWarning))]
+	private bool _hasConnectivityWarning;
+
+	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+	[CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(ShowConnectError))]
+	private string _connectErrorText;
+
+	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+	private string _connectErrorCode;
+
+	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+	private string _connectButtonText;
+
+	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+	private double _connectButtonOpacity = 1.0;
+
+	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+	private bool _showServerSwitchConfirm;
+
+	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+	private string _serverSwitchConfirmText = "";
+
+	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+	private string _sharingPin = "XXXX";
+
+	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+	private bool _serversLoaded;
+
+	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+	private bool _isLicenseActivated;
+}

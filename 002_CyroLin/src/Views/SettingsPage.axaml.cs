@@ -1,0 +1,12 @@
+using Avalonia.Controls;
+using CyroLin.Models;
+using CyroLin.Services;
+using CyroLin.Tunnel.Models;
+using CyroLin.ViewModels;
+
+namespace CyroLin.Views;
+
+public partial class SettingsPage : UserControl
+{
+
+}
