@@ -6,11 +6,11 @@ namespace CyroLin.Tunnel.Tun;
 public static class IpPacketBuilder
 {
     // TCP flags
-    public const byte FlagFin = 0x01;
-    public const byte FlagSyn = 0x02;
-    public const byte FlagRst = 0x04;
-    public const byte FlagPsh = 0x08;
-    public const byte FlagAck = 0x10;
+    public const byte TcpFlagFin = 0x01;
+    public const byte TcpFlagSyn = 0x02;
+    public const byte TcpFlagRst = 0x04;
+    public const byte TcpFlagPsh = 0x08;
+    public const byte TcpFlagAck = 0x10;
 
     // Build IPv4 + TCP packet
     public static byte[] BuildTcpPacket(

@@ -26,7 +26,7 @@ internal sealed class TcpSession : IDisposable
     private readonly Action _wakeTimer;                // nudge the dispatcher's retransmit timer
 
     public TcpSessionKey Key { get; }
-    public string ProcessName;
+    public string? ProcessName;
     public volatile TcpSessionState State;
 
     public TcpClient? UpstreamTcp;
