@@ -9,8 +9,8 @@ namespace CyroLin.Models
     /// </summary>
     public class CyroLinStorage
     {
-        public string LastServerId { get; set; }
-        public string AccessKey { get; set; }
+        public string? LastServerId { get; set; }
+        public string? AccessKey { get; set; }
         public int DirectoryVersion { get; set; }
 
         /// <summary>
@@ -79,9 +79,9 @@ namespace CyroLin.Models
         /// <summary>
         /// Null until a connection has been recorded.
         /// </summary>
-        public CachedConnectionEntry LastConnectionEntry { get; set; }
+        public CachedConnectionEntry? LastConnectionEntry { get; set; }
 
-        public LastGoodNodeEntry LastGoodNode { get; set; }
+        public LastGoodNodeEntry? LastGoodNode { get; set; }
 
         public List<FailedNodeEntry> RecentlyFailedNodes { get; set; } = new();
     }

@@ -8,8 +8,8 @@ namespace CyroLin.Theming
     {
         public FluentStyles()
         {
-            // Loads the compiled markup paired with this class into the instance.
-            AvaloniaXamlLoader.Load(this);
+            // The styles are built in code (FluentStyles.axaml.cs); there is no paired markup.
+            BuildStyles(this);
         }
     }
 }

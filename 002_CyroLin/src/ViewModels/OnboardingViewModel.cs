@@ -182,7 +182,7 @@ public partial class OnboardingViewModel : ViewModelBase
 
         // A rejected paste leaves the current key untouched; only a valid paste replaces it,
         // trimmed.
-        var (valid, _) = AccessKeyValidator.Validate(pasted);
+        var (valid, _, _) = AccessKeyValidator.Validate(pasted);
         if (!valid)
         {
             ErrorMessage = _loc["Onboarding_KeyInvalid"]!;

@@ -33,8 +33,8 @@ public partial class OnboardingView : UserControl
         InitializeComponent();
         AttachedToVisualTree += (_, _) => SystemBars.ApplyEdgeToEdge(this);
         PointerPressed += OnViewPointerPressed;
-        FindControl<Button>("PasteKeyButton")!.Click += OnPasteKeyClicked;
-        var scanQrButton = FindControl<Button>("ScanQrButton")!;
+        this.FindControl<Button>("PasteKeyButton")!.Click += OnPasteKeyClicked;
+        var scanQrButton = this.FindControl<Button>("ScanQrButton")!;
         // The scan button is only made visible on Android; other platforms keep the visibility set
         // in the markup.
         if (OperatingSystem.IsAndroid())
@@ -101,7 +101,7 @@ public partial class OnboardingView : UserControl
 
         // A non-blank result is either a key or a bad scan, never a cancel, so invalid content
         // gets its own dialog instead of returning silently.
-        if (!AccessKeyValidator.Validate(result).IsValid)
+        if (!AccessKeyValidator.Validate(result).Valid)
         {
             if (MainView.PlatformMessageDialog is { } dialog)
             {
