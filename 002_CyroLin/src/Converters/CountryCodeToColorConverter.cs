@@ -48,9 +48,9 @@ namespace CyroLin.Converters
             if (code.Length >= 2)
             {
                 // String hash codes are randomized per process in .NET, so the fallback colour for
-                // a code can change between runs. Math.Abs throws OverflowException for
-                // int.MinValue.
-                int index = Math.Abs(code.GetHashCode()) % FallbackPalette.Length;
+                // a code can change between runs. The hash is taken as unsigned, so every value,
+                // int.MinValue included, gives an index.
+                int index = (int)((uint)code.GetHashCode() % (uint)FallbackPalette.Length);
                 return SolidColorBrush.Parse(FallbackPalette[index]);
             }
 

@@ -54,6 +54,18 @@ public class LicenseSharingServer : IDisposable
         TaskExtensions.FireAndForget(Task.Run(EnsureWindowsFirewallRules), "EnsureWindowsFirewallRules");
         TaskExtensions.FireAndForget(RunUdpListenerAsync(_cts.Token), "RunUdpListenerAsync");
         TaskExtensions.FireAndForget(RunHttpServerAsync(_cts.Token), "RunHttpServerAsync");
+        TaskExtensions.FireAndForget(RunPinRotationAsync(_cts.Token), "RunPinRotationAsync");
+    }
+
+    /// <summary>A new PIN every <see cref="PinTtlMinutes"/>, so the shown PIN never goes stale.</summary>
+    private async Task RunPinRotationAsync(CancellationToken ct)
+    {
+        while (!ct.IsCancellationRequested)
+        {
+            try { await Task.Delay(TimeSpan.FromMinutes(PinTtlMinutes), ct); }
+            catch (OperationCanceledException) { return; }
+            RegeneratePin();
+        }
     }
 
     public void Stop()

@@ -867,7 +867,7 @@ public partial class MainViewModel : ViewModelBase, IDisposable
         string masterUrl, string accessKey, string? serverId, CancellationToken ct,
         IReadOnlyCollection<string>? excludeHosts = null)
     {
-        var effectiveKey = GetEffectiveAccessKey(accessKey, preferRemoteBypassWhenAvailable: true);
+        var effectiveKey = GetEffectiveAccessKey(accessKey, logSubUrl: true);
         // Keys longer than 12 characters are logged as their first 7 and last 4 characters;
         // shorter keys are fully masked. A 20-character key becomes "abcdefg…wxyz".
         var keyShort = effectiveKey.Length > 12 ? effectiveKey[..7] + "…" + effectiveKey[^4..] : "****";
@@ -875,6 +875,6 @@ public partial class MainViewModel : ViewModelBase, IDisposable
 
         using var client = _httpClientFactory.CreateClient("Subscription");
         return await FetchConnectionInfoWithClientAsync(
-            client, effectiveKey, masterUrl, serverId, ct, excludeHosts, allowBootstrap: false);
+            client, effectiveKey, masterUrl, serverId, ct, excludeHosts, needPartner: false);
     }
 }

@@ -9,7 +9,6 @@ using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using CyroLin.Models;
 using CyroLin.Services;
-using CyroLin.Services.Interfaces;
 using CyroLin.Views;
 
 namespace CyroLin.ViewModels;

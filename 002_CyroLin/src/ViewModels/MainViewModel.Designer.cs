@@ -113,7 +113,7 @@ public partial class MainViewModel : ViewModelBase, System.IDisposable
             RealityShortId = cached.RealityShortId,
             RealitySni = cached.RealitySni,
             VlessUuid = cached.VlessUuid,
-            VlessPort = ((cached.VlessPort > 0) ? cached.VlessPort : 0),
+            VlessPort = ((cached.VlessPort > 0) ? cached.VlessPort : 443),
             VlessPortAlt = cached.VlessPortAlt,
             WsTlsHost = cached.WsTlsHost,
             WsTlsPort = cached.WsTlsPort,
@@ -260,33 +260,6 @@ public partial class MainViewModel : ViewModelBase, System.IDisposable
 	private bool _isStartupInitializationComplete;
 
 	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-	private string _statusText;
-
-	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-	private string _currentServerName = "";
-
-	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-	private string _currentServerFlag = "";
-
-	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-	private string _currentIp = "—";
-
-	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-	private string _currentPing = "";
-
-	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-	private string _downloadSpeed;
-
-	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-	private string _uploadSpeed;
-
-	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-	private string _currentProtocol;
-
-	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-	private string _connectionTime;
-
-	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
 	[CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(ShowFullyProtected))]
 	[CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(ShowLatestVersion))]
 	private bool _isProtected;
@@ -297,26 +270,7 @@ public partial class MainViewModel : ViewModelBase, System.IDisposable
 	private bool _hasConnectivityWarning;
 
 	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-	[CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(ShowConnectError))]
-	private string _connectErrorText;
-
-	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-	private string _connectErrorCode;
-
-	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-	private string _connectButtonText;
-
-	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-	private double _connectButtonOpacity = 1.0;
-
-	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
 	private bool _showServerSwitchConfirm;
-
-	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-	private string _serverSwitchConfirmText = "";
-
-	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-	private string _sharingPin = "XXXX";
 
 	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
 	private bool _serversLoaded;

@@ -85,7 +85,8 @@ public partial class MainViewModel : ViewModelBase, IDisposable
         if (_licenseSharingServer != null)
         {
             // Kept in a field so Dispose can detach the same delegate.
-            _sharingPinChangedHandler = pin => SharingPin = pin;
+            // The PIN changes on the server's own threads; the bound property is set on the UI thread.
+            _sharingPinChangedHandler = pin => Avalonia.Threading.Dispatcher.UIThread.Post(() => SharingPin = pin);
             _licenseSharingServer.OnPinChanged += _sharingPinChangedHandler;
         }
 
@@ -247,9 +248,19 @@ public partial class MainViewModel : ViewModelBase, IDisposable
     [ObservableProperty]
     private string _sharingPin = string.Empty;
 
+    /// <summary>
+    /// The toolkit generates a public property for each marked field, such as ServerSearchText,
+    /// that raises change notification. Bindings and code must set the property, because
+    /// writing the field directly notifies nothing.
+    /// </summary>
     [ObservableProperty]
     private string _serverSearchText = string.Empty;
 
+    /// <summary>
+    /// Only replacing this collection raises a property change. Adding or removing items raises
+    /// only the collection's own events. FilteredServers is a separate instance and nothing
+    /// here keeps it in step with Servers.
+    /// </summary>
     [ObservableProperty]
     private ObservableCollection<ServerInfo> _servers = new();
 
@@ -259,6 +270,10 @@ public partial class MainViewModel : ViewModelBase, IDisposable
     [ObservableProperty]
     private string _connectionConfig = string.Empty;
 
+    /// <summary>
+    /// The text fields start empty rather than null, so bindings and length checks work before
+    /// any value is set.
+    /// </summary>
     [ObservableProperty]
     private string _licenseKeyInput = string.Empty;
 
@@ -316,33 +331,26 @@ public partial class MainViewModel : ViewModelBase, IDisposable
     [ObservableProperty]
     private string _licenseDevicesText = string.Empty;
 
-    [ObservableProperty]
     private string _licenseExpiresText = string.Empty;
 
-    [ObservableProperty]
     private string _referralLink = string.Empty;
 
-    [ObservableProperty]
     private string _referralHelpText = string.Empty;
 
-    [ObservableProperty]
     private string _updateStatusText = string.Empty;
 
-    [ObservableProperty]
     private string _currentVersionText = string.Empty;
 
     private string _renewEmail = string.Empty;
     private string _renewSubId = string.Empty;
 
-    [ObservableProperty]
     private string _diagnosticLogStatusText = string.Empty;
 
+    [ObservableProperty]
     private string _diagnosticLogReportId = string.Empty;
 
-    [ObservableProperty]
     private string _trayConnectionText = string.Empty;
 
-    [ObservableProperty]
     private string _selectedLanguage = string.Empty;
 
     private DateTime _lastTrafficPersist = DateTime.MinValue;
@@ -753,12 +761,14 @@ public partial class MainViewModel : ViewModelBase, IDisposable
             DirectDnsEnabled = appState.DirectDnsEnabled;
             KillSwitchEnabled = appState.KillSwitchEnabled;
             DnsLeakProtectionEnabled = appState.DnsLeakProtectionEnabled;
+            PushRoutingSettings();
             // FindIndex gives -1 for an unknown or missing theme; Math.Max turns that into index
             // 0.
             _selectedThemeIndex = Math.Max(0, Array.FindIndex(
                 ThemeValues,
                 v => string.Equals(v, appState.Theme, StringComparison.OrdinalIgnoreCase)));
             OnPropertyChanged(nameof(SelectedThemeIndex));
+            ApplyTheme();
 
             ResetTrafficCountersIfNeeded(appState);
             UpdateTrafficDisplay(appState);

@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using CyroLin.Models;
 using CyroLin.Services;
-using CyroLin.Tunnel.Models;
 using CyroLin.ViewModels;
 
 namespace CyroLin.Views;

@@ -1,5 +1,3 @@
-using TunnelRelayInfo = CyroLin.Tunnel.RelayInfo;
-
 namespace CyroLin.Services.ShadowLink;
 
 /// <summary>

@@ -104,6 +104,8 @@ public sealed class AppleXrayService : IXrayService
         get { lock (_unreachable) return _unreachable.ToArray(); }
     }
 
+    public void NoteNetworkVerdict(NetworkStatus status) => NetworkState = status;
+
     public event Action<ConnectionStatus>? OnStatusChanged;
     public event Action<string>? OnLogReceived;
     public event Action<bool>? OnConnectivityVerdict;
@@ -187,10 +189,11 @@ public sealed class AppleXrayService : IXrayService
 
                 // A tunnel that comes up but carries no traffic is treated as a failed attempt.
                 if (!await _probe(ct).ConfigureAwait(false))
-                    throw new HttpRequestException("туннель поднят, но трафик не идёт");
+                    throw new ConnectFailureException(ConnectFailureReason.TunnelUpButNoTraffic, "туннель поднят, но трафик не идёт");
 
                 LastConnectionInfo = attempt.Node;
                 LastTransport = new XrayTransportHint(attempt.Node.Host, attempt.Port, attempt.Transport);
+                TransportHealth.NoteSuccess(new TransportKey(attempt.Node.Host, attempt.Port, attempt.Transport));
                 Log("[Apple] подключено: " + attempt.Describe());
                 // Cleared just before connected is set. From here on, a Disconnected or Invalid
                 // status from the provider triggers reconnection.
@@ -209,6 +212,7 @@ public sealed class AppleXrayService : IXrayService
             {
                 lastError = ex;
                 Log($"[Apple] не вышло ({attempt.Describe()}): {ex.Message}");
+                TransportHealth.NoteFailure(new TransportKey(attempt.Node.Host, attempt.Port, attempt.Transport));
                 lock (_unreachable)
                 {
                     if (!_unreachable.Contains(attempt.DialHost, StringComparer.OrdinalIgnoreCase))

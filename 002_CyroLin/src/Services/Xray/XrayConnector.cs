@@ -52,7 +52,7 @@ public static class XrayConnector
         IReadOnlyList<ServerConnectionInfo> candidates,
         NetworkStatus networkState,
         int maxNodes,
-        XrayTransportHint hint,
+        XrayTransportHint? hint,
         TransportHealthRegistry? health = null)
     {
         var perServer = new List<List<XrayAttempt>>();
@@ -108,7 +108,7 @@ public static class XrayConnector
                 // Rotates the partner window per server, so servers probe different partners. With
                 // 7 usable and take 3, the first server gets 0–2, the second 3–5 and the third 6,
                 // 0, 1.
-                var start = (perServer.Count * take) % usable.Count;
+                var start = usable.Count == 0 ? 0 : (perServer.Count * take) % usable.Count;
                 var partnerAttempts = Enumerable.Range(0, take)
                     .Select(i => usable[(start + i) % usable.Count])
                     .Select(p => new XrayAttempt(cand, cand.WsTlsPort, ws: true, bridge: false, partner: p))
@@ -188,7 +188,7 @@ public static class XrayConnector
     public static async Task<XrayRaceOutcome> RaceAsync(
         IReadOnlyList<XrayAttempt> plan,
         XrayRaceOptions opts,
-        XrayTransportHint hint,
+        XrayTransportHint? hint,
         Action<string>? log,
         CancellationToken lifetimeToken,
         CancellationToken connectToken)
