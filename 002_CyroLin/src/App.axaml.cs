@@ -5,6 +5,7 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Styling;
 using Microsoft.Extensions.DependencyInjection;
 using CyroLin.Services;
+using CyroLin.Services.Xray;
 using CyroLin.Theming;
 using CyroLin.ViewModels;
 using CyroLin.Views;
@@ -18,7 +19,11 @@ public partial class App : Application
 
     public static IServiceProvider Services { get; private set; } = null!;
 
+    /// <summary>The main window's view model, once the main window has opened.</summary>
+    public MainViewModel? MainViewModel { get; private set; }
+
     private Window? _mainWindow;
+    private TrayIcon? _trayIcon;
 
     public override void Initialize()
     {
@@ -39,12 +44,25 @@ public partial class App : Application
     public static IServiceCollection ConfigureServices(IServiceCollection services)
     {
         services.AddHttpClient("master", c => c.Timeout = TimeSpan.FromSeconds(30));
+        services.AddHttpClient("Subscription", c => c.Timeout = TimeSpan.FromSeconds(30));
         services.AddSingleton<ILocalStorageRepository, LocalStorageRepository>();
         services.AddSingleton<ILocalizationService, LocalizationService>();
         services.AddSingleton<MasterApiClient>();
         services.AddSingleton<IAccountService, AccountService>();
         services.AddSingleton<ITrialService, TrialService>();
         services.AddSingleton<IUpdateService, UpdateService>();
+        services.AddSingleton<ISubscriptionService, SubscriptionService>();
+        services.AddSingleton<IPingService, PingService>();
+        services.AddSingleton<INetworkStatusService, NetworkStatusService>();
+        services.AddSingleton<ITrafficMonitorService, TrafficMonitorService>();
+        services.AddSingleton<IAutoStartService, AutoStartService>();
+        services.AddSingleton<ISubscriptionMonitorService, SubscriptionMonitorService>();
+        services.AddSingleton<IDiagnosticLogService, DiagnosticLogService>();
+        services.AddSingleton<MasterDirectoryResolver>();
+        services.AddSingleton<LicenseSharingServer>();
+        // The connect engine; the platform registers the system VPN tunnel it drives (IAppleVpnController).
+        services.AddSingleton<IXrayService, AppleXrayService>();
+        services.AddSingleton<MainViewModel>();
         services.AddTransient<LegalAgreementViewModel>();
         services.AddTransient<OnboardingViewModel>();
         PlatformServicesConfigurator?.Invoke(services);
@@ -58,6 +76,7 @@ public partial class App : Application
         {
             // Windows replace one another during start-up, so only an explicit shutdown ends the app.
             desktop.ShutdownMode = ShutdownMode.OnExplicitShutdown;
+            _autoStarted = desktop.Args?.Contains("--autostart") == true;
             StartAsync().FireAndForget("App.StartAsync");
         }
         base.OnFrameworkInitializationCompleted();
@@ -66,6 +85,13 @@ public partial class App : Application
     /// <summary>Applies the stored language and theme, then opens the first window.</summary>
     private async Task StartAsync()
     {
+        // The demo shows the sample main window; storage and licence checks are not started.
+        if (DebugHooks.IsDemo)
+        {
+            ShowMainWindow();
+            return;
+        }
+
         var storage = Services.GetRequiredService<ILocalStorageRepository>();
         var state = await storage.LoadAppStateAsync();
         ApplyLanguageAndTheme(state.Language, state.Theme);
@@ -113,22 +139,61 @@ public partial class App : Application
     private void ShowOnboarding()
     {
         var vm = Services.GetRequiredService<OnboardingViewModel>();
-        var window = CreateMainWindow();
-        window.Content = new OnboardingView { DataContext = vm };
+        var window = new MainWindow { DataContext = vm, Content = new OnboardingView() };
         vm.OnActivated += () =>
         {
             ShowMainWindow();
+            // The onboarding window closes without ending the app.
+            window.AllowExit();
             window.Close();
         };
         vm.OnExitRequested += Shutdown;
         Show(window);
     }
 
+    private bool _autoStarted;
+
+    /// <summary>The main window with its view model, the licence sharing server and the tray icon.</summary>
     private void ShowMainWindow()
     {
+        var vm = MainViewModel = Services.GetRequiredService<MainViewModel>();
+        if (_autoStarted) vm.NotifyAutoStartLaunch();
+        if (!DebugHooks.IsDemo) Services.GetRequiredService<LicenseSharingServer>().Start();
+
+        var window = new MainWindow { DataContext = vm, Content = new MainView() };
+        vm.MinimizeRequested += () => window.WindowState = WindowState.Minimized;
+        CreateTrayIcon(vm, window);
+        Show(window);
     }
 
-    private Window CreateMainWindow() => new Window { Title = "CyroLin VPN", Width = 980, Height = 660 };
+    private void CreateTrayIcon(MainViewModel vm, MainWindow window)
+    {
+        var connect = new NativeMenuItem(vm.TrayConnectionText);
+        connect.Click += (_, _) => vm.ToggleConnectionCommand.Execute(null);
+        vm.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(MainViewModel.TrayConnectionText)) connect.Header = vm.TrayConnectionText;
+        };
+        var servers = new NativeMenuItem(vm.Loc["Tray_Servers"]);
+        servers.Click += (_, _) => { vm.NavigateToTabCommand.Execute("1"); BringMainWindowToFront(); };
+        var settings = new NativeMenuItem(vm.Loc["Tray_Settings"]);
+        settings.Click += (_, _) => { vm.NavigateToTabCommand.Execute("2"); BringMainWindowToFront(); };
+        var exit = new NativeMenuItem(vm.Loc["Tray_Exit"]);
+        exit.Click += (_, _) =>
+        {
+            window.AllowExit();
+            Shutdown();
+        };
+
+        _trayIcon = new TrayIcon
+        {
+            Icon = new WindowIcon(Avalonia.Platform.AssetLoader.Open(new Uri("avares://CyroLin/Assets/cyrolin-icon.ico"))),
+            ToolTipText = "CyroLin VPN",
+            Menu = new NativeMenu { Items = { connect, servers, settings, new NativeMenuItemSeparator(), exit } },
+        };
+        _trayIcon.Clicked += (_, _) => BringMainWindowToFront();
+        TrayIcon.SetIcons(this, new TrayIcons { _trayIcon });
+    }
 
     private void Show(Window window)
     {

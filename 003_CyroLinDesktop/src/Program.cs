@@ -32,6 +32,7 @@ internal sealed class Program
             App.PlatformServicesConfigurator = services =>
             {
                 services.AddSingleton<INotificationService, DesktopNotificationService>();
+                services.AddSingleton<CyroLin.Services.Xray.IAppleVpnController, VpnHostStandIn>();
             };
             BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
             return;
@@ -76,6 +77,7 @@ internal sealed class Program
             App.PlatformServicesConfigurator = services =>
             {
                 services.AddSingleton<INotificationService, DesktopNotificationService>();
+                services.AddSingleton<CyroLin.Services.Xray.IAppleVpnController, VpnHostStandIn>();
             };
             BuildAvaloniaApp()
                 .StartWithClassicDesktopLifetime(args);

@@ -180,6 +180,7 @@ public class LocalizationService : ILocalizationService, INotifyPropertyChanged
             ["License_ChangeKey"] = "Сменить ключ",
             ["License_PairTv"] = "Подключить ТВ",
             ["License_Until"] = "до {0}",
+            ["License_Expires"] = "Действует до",
 
             // === Settings: сгруппированные блоки (VP-1920) ===
             ["Settings_GroupConnection"] = "Подключение",
@@ -673,6 +674,7 @@ public class LocalizationService : ILocalizationService, INotifyPropertyChanged
             ["License_ChangeKey"] = "Change key",
             ["License_PairTv"] = "Connect TV",
             ["License_Until"] = "until {0}",
+            ["License_Expires"] = "Valid until",
 
             // === Settings: grouped blocks (VP-1920) ===
             ["Settings_GroupConnection"] = "Connection",
