@@ -13,7 +13,7 @@ public interface ISubscriptionMonitorService
     void Start();
 }
 
-/// <summary>Checks the stored subscription at the master every 15 minutes and raises what it finds.</summary>
+/// <summary>Checks the stored subscription at the master at start and every 15 minutes, and raises what it finds.</summary>
 public sealed class SubscriptionMonitorService : ISubscriptionMonitorService, IDisposable
 {
     public static readonly TimeSpan Interval = TimeSpan.FromMinutes(15);
@@ -28,8 +28,9 @@ public sealed class SubscriptionMonitorService : ISubscriptionMonitorService, ID
 
     public SubscriptionMonitorService(IAccountService account) => _account = account;
 
+    /// <summary>The first check runs at once, so a refused key is known right after start-up.</summary>
     public void Start() =>
-        _timer ??= new Timer(_ => CheckAsync().FireAndForget("SubscriptionMonitor.Check"), null, Interval, Interval);
+        _timer ??= new Timer(_ => CheckAsync().FireAndForget("SubscriptionMonitor.Check"), null, TimeSpan.Zero, Interval);
 
     public void Dispose() => _timer?.Dispose();
 
