@@ -19,7 +19,16 @@ public static class TestSetup
     public static readonly string DataRoot = Path.Combine(Path.GetTempPath(), "cyrolin-tests-" + Environment.ProcessId);
 
     [ModuleInitializer]
-    internal static void PointStorageAtTempFolder() => DebugHooks.DataRoot = DataRoot;
+    internal static void PointStorageAtTempFolder()
+    {
+        DebugHooks.DataRoot = DataRoot;
+        // The platform services as the desktop program registers them.
+        App.PlatformServicesConfigurator = services =>
+        {
+            services.AddSingleton<INotificationService, CyroLin.Desktop.DesktopNotificationService>();
+            services.AddSingleton<CyroLin.Services.Xray.IAppleVpnController, CyroLin.Desktop.VpnHostStandIn>();
+        };
+    }
 
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
@@ -36,6 +45,19 @@ public static class TestSetup
         state.MasterUrl = masterUrl;
         await storage.SaveAppStateAsync(state);
         return services;
+    }
+
+    /// <summary>The app's container with a stored key and cached servers, and its main view model once start-up is done.</summary>
+    public static async Task<(ServiceProvider Services, CyroLin.ViewModels.MainViewModel Vm)> MainAsync(
+        string masterUrl, IEnumerable<CyroLin.Models.ServerInfo> cached, string key = "https://sub.example/key/abc")
+    {
+        var services = await ServicesAsync(masterUrl);
+        var storage = services.GetRequiredService<ILocalStorageRepository>();
+        await storage.SaveActivationKeyAsync(key);
+        await storage.SaveServersAsync(cached.ToList());
+        var vm = services.GetRequiredService<CyroLin.ViewModels.MainViewModel>();
+        Assert.True(await WaitUntilAsync(() => vm.IsStartupInitializationComplete));
+        return (services, vm);
     }
 
     public static int FreePort()

@@ -286,15 +286,8 @@ public partial class MainViewModel
             server.IsSelected = SelectedServer is not null && server.Id == SelectedServer.Id;
     }
 
-    /// <summary>Offline, no server can be reached, so the pings are cleared; back online the last measured ones return.</summary>
-    private void UpdateServersNetworkState()
-    {
-        foreach (var server in Servers)
-        {
-            if (NetworkStatus == NetworkStatus.Offline) server.Ping = null;
-            else if (server.Ping is null && _pingMemory.TryGetValue(server.Host, out var ping)) server.Ping = ping;
-        }
-    }
+    /// <summary>Whether servers can be chosen depends on the list and the connection state, so it is re-announced.</summary>
+    private void UpdateServersNetworkState() => OnPropertyChanged(nameof(IsServerSelectionEnabled));
 
     private async Task RunPingSweepAsync(List<ServerInfo> servers, CancellationToken ct)
     {
