@@ -14,6 +14,9 @@ public class OnboardingTests
     [InlineData("XX1-AAAAAAAAAAAAAAAAAAAAAAAAAAA-abcdef", "Неизвестный префикс ключа.")]
     [InlineData("SL1-AAAA-abcdef", "Неверная длина данных ключа.")]
     [InlineData("SL1-AAAAAAAAAAAAAAAAAAAAAAAAAAA-000000", "Контрольная сумма не совпадает.")]
+    [InlineData("SL1AAAA", "Неверный формат ключа.")]
+    [InlineData("SL1-A!A-abcdef", "Некорректные данные ключа.")]
+    [InlineData("vnkey:AAAA", "VNKEY_SECRET не задан в сборке приложения. Пересоберите клиент с параметром -p:VnkeySecret=YOUR_SECRET.")]
     public async Task Activation_BadKeys_AreRefusedLocally_WithTheirMessage(string key, string message)
     {
         using var services = await TestSetup.ServicesAsync();
