@@ -101,6 +101,18 @@ public class SettingsTests
         vm.ShowNotifications = false;
         vm.MinimizeOnConnect = true;
         vm.ConnectOnStart = true;
+        var config = Directory.CreateTempSubdirectory("cyrolin-xdg").FullName;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+        try
+        {
+            vm.StartWithSystem = true;
+            var entry = Path.Combine(config, "autostart", "cyrolin.desktop");
+            Assert.True(await TestSetup.WaitUntilAsync(() => File.Exists(entry)));
+            Assert.Contains("--autostart", await File.ReadAllTextAsync(entry));
+            vm.StartWithSystem = false;
+            Assert.True(await TestSetup.WaitUntilAsync(() => !File.Exists(entry)));
+        }
+        finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null); }
         Assert.True(xray.KillSwitchEnabled);
         Assert.False(xray.SplitTunnelEnabled);
         Assert.False(xray.RussianDirectEnabled);
