@@ -11,9 +11,6 @@ namespace CyroLin.Services;
 /// </summary>
 public sealed class MasterApiException : System.Net.Http.HttpRequestException
 {
-    /// <summary>
-    /// Status code returned by master, kept apart from the inherited HttpRequestException status.
-    /// </summary>
     public MasterApiException(int statusCode, string body, string message, bool viaBridge = false)
         : base(message, null, (System.Net.HttpStatusCode)statusCode)
     {
@@ -22,6 +19,9 @@ public sealed class MasterApiException : System.Net.Http.HttpRequestException
         ViaBridge = viaBridge;
     }
 
+    /// <summary>
+    /// Status code returned by master, kept apart from the inherited HttpRequestException status.
+    /// </summary>
     public int MasterStatusCode { get; }
     public string Body { get; }
     public bool ViaBridge { get; }

@@ -6,12 +6,13 @@ namespace CyroLin.Views
     {
         public DesktopShell()
         {
-            InitializeComponent();
+            InitializeComponent(true);
             SizeChanged += (_, e) =>
             {
+                var navPane = this.FindControl<DockPanel>("NavPane");
                 bool compact = e.NewSize.Width < 860;
-                NavPane.Width = compact ? 52 : 232;
-                NavPane.Classes.Set("compact", compact);
+                navPane!.Width = compact ? 52 : 232;
+                navPane.Classes.Set("compact", compact);
             };
         }
     }
