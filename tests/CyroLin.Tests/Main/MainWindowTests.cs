@@ -150,6 +150,28 @@ public class SettingsTests
     }
 }
 
+public class UpdateCheckTests
+{
+    [AvaloniaFact]
+    public async Task SettingsCheck_SaysLatestVersion_WhenNoneIsNewer()
+    {
+        var dir = Directory.CreateTempSubdirectory("cyrolin-latest").FullName;
+        var manifest = Path.Combine(dir, "latest.json");
+        await File.WriteAllTextAsync(manifest, "{\"version\":\"1.0.0\",\"force_update\":false}");
+        var (master, url) = TestSetup.StartMaster(manifest);
+        using var _ = master;
+        var (services, vm) = await TestSetup.MainAsync(url, Array.Empty<ServerInfo>());
+        using var __ = services;
+        string? shown = null;
+        vm.ShowMessageDialog = (_, text) => { shown = text; return Task.CompletedTask; };
+
+        await vm.CheckForUpdateCommand.ExecuteAsync(null);
+        Assert.Equal(vm.Loc["Update_NoUpdatesMessage"], shown);
+        Assert.Equal(vm.Loc["Update_NoUpdates"], vm.UpdateStatusText);
+        Assert.False(vm.IsUpdateAvailable);
+    }
+}
+
 public class LicenseTests
 {
     [AvaloniaFact]

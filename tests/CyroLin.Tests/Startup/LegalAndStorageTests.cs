@@ -87,6 +87,21 @@ public class StorageTests
     }
 
     [AvaloniaFact]
+    public async Task FailedNodes_AreKeptOnceEach_NewestFirst_AndCapped()
+    {
+        using var services = await TestSetup.ServicesAsync();
+        var storage = services.GetRequiredService<ILocalStorageRepository>();
+
+        await storage.RecordFailedNodesAsync(Enumerable.Range(0, 25).Select(i => $"n{i}.example"));
+        await storage.RecordFailedNodesAsync(new[] { "n0.example", " ", "n0.example" });
+        var failed = await storage.LoadRecentlyFailedNodesAsync();
+
+        Assert.Equal(20, failed.Count);
+        Assert.Equal("n0.example", failed[0].Host);
+        Assert.Single(failed, f => f.Host == "n0.example");
+    }
+
+    [AvaloniaFact]
     public async Task UnreadableFile_IsNotOverwritten()
     {
         (await TestSetup.ServicesAsync()).Dispose();
