@@ -8,6 +8,10 @@ public static class DebugHooks
 {
     /// <summary>Base folder for settings and logs instead of the user's local application data.</summary>
     public static string? DataRoot { get; set; }
+
+    /// <summary>The app's own folder under <see cref="DataRoot"/> or the user's local application data.</summary>
+    public static string AppFolder => Path.Combine(
+        DataRoot ?? Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CyroLin");
     public static bool IsDemo { get; set; }
     public static bool Connected { get; set; }
     public static int? StartTab { get; set; }

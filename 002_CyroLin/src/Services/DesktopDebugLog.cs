@@ -8,9 +8,7 @@ public static class DesktopDebugLog
 {
     private static readonly object Gate = new();
 
-    public static string LogDirectory => Path.Combine(
-        DebugHooks.DataRoot ?? Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-        "CyroLin", "logs");
+    public static string LogDirectory => Path.Combine(DebugHooks.AppFolder, "logs");
 
     public static string LogFile => Path.Combine(LogDirectory, "app.log");
 

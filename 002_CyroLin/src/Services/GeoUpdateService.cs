@@ -9,9 +9,7 @@ namespace CyroLin.Services;
 /// </summary>
 public static class GeoUpdateService
 {
-    public static string CacheFile => Path.Combine(
-        DebugHooks.DataRoot ?? Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-        "CyroLin", "geo-ru.txt");
+    public static string CacheFile => Path.Combine(DebugHooks.AppFolder, "geo-ru.txt");
 
     public static void SeedFromCache()
     {

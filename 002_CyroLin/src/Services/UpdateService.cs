@@ -28,9 +28,7 @@ public sealed class UpdateService : IUpdateService
 
     public Version CurrentVersion { get; } = typeof(UpdateService).Assembly.GetName().Version ?? new Version(1, 0, 0);
 
-    public static string DownloadDirectory => Path.Combine(
-        DebugHooks.DataRoot ?? Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
-        "CyroLin", "updates");
+    public static string DownloadDirectory => Path.Combine(DebugHooks.AppFolder, "updates");
 
     public async Task<UpdateInfo?> CheckForUpdateAsync(CancellationToken ct = default) =>
         (await CheckForUpdateDetailedAsync(ct)).Update;
