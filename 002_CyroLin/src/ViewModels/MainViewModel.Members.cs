@@ -103,7 +103,21 @@ public partial class MainViewModel
         get => _selectedThemeIndex;
         set
         {
-            if (value < 0 || value >= ThemeValues.Length || !SetProperty(ref _selectedThemeIndex, value)) return;
+            if (value < 0)
+            {
+                // New theme names (a language switch) clear the box while it swaps its items; once
+                // that is over, the binding is told -1 and then the theme in use, which it shows again.
+                Dispatcher.UIThread.Post(() =>
+                {
+                    var inUse = _selectedThemeIndex;
+                    _selectedThemeIndex = -1;
+                    OnPropertyChanged(nameof(SelectedThemeIndex));
+                    _selectedThemeIndex = inUse;
+                    OnPropertyChanged(nameof(SelectedThemeIndex));
+                });
+                return;
+            }
+            if (value >= ThemeValues.Length || !SetProperty(ref _selectedThemeIndex, value)) return;
             ApplyTheme();
             SaveThemeAsync(ThemeValues[value]).FireAndForget("SaveThemeAsync");
         }

@@ -85,6 +85,15 @@ public class SettingsTests
     [AvaloniaFact]
     public async Task Toggles_AreSaved_AndReachTheXrayService()
     {
+        // The view model reads the autostart state when it is made: point it at a temporary folder first.
+        var config = Directory.CreateTempSubdirectory("cyrolin-xdg").FullName;
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
+        try { await TogglesAsync(config); }
+        finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null); }
+    }
+
+    private static async Task TogglesAsync(string config)
+    {
         var (services, vm) = await TestSetup.MainAsync("http://127.0.0.1:9", Array.Empty<ServerInfo>());
         using var _ = services;
         var xray = services.GetRequiredService<IXrayService>();
@@ -101,18 +110,12 @@ public class SettingsTests
         vm.ShowNotifications = false;
         vm.MinimizeOnConnect = true;
         vm.ConnectOnStart = true;
-        var config = Directory.CreateTempSubdirectory("cyrolin-xdg").FullName;
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
-        try
-        {
-            vm.StartWithSystem = true;
-            var entry = Path.Combine(config, "autostart", "cyrolin.desktop");
-            Assert.True(await TestSetup.WaitUntilAsync(() => File.Exists(entry)));
-            Assert.Contains("--autostart", await File.ReadAllTextAsync(entry));
-            vm.StartWithSystem = false;
-            Assert.True(await TestSetup.WaitUntilAsync(() => !File.Exists(entry)));
-        }
-        finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null); }
+        vm.StartWithSystem = true;
+        var entry = Path.Combine(config, "autostart", "cyrolin.desktop");
+        Assert.True(await TestSetup.WaitUntilAsync(() => File.Exists(entry)));
+        Assert.Contains("--autostart", await File.ReadAllTextAsync(entry));
+        vm.StartWithSystem = false;
+        Assert.True(await TestSetup.WaitUntilAsync(() => !File.Exists(entry)));
         Assert.True(xray.KillSwitchEnabled);
         Assert.False(xray.SplitTunnelEnabled);
         Assert.False(xray.RussianDirectEnabled);
@@ -132,10 +135,14 @@ public class SettingsTests
         var (services, vm) = await TestSetup.MainAsync("http://127.0.0.1:9", Array.Empty<ServerInfo>());
         using var _ = services;
         var storage = services.GetRequiredService<ILocalStorageRepository>();
+        var window = new Window { DataContext = vm, Content = new SettingsPage() };
+        window.Show();
+        var themeBox = window.GetVisualDescendants().OfType<ComboBox>().Single(c => c.ItemCount == 3);
 
         vm.SelectedLanguage = "English";
         Assert.Equal("Home", vm.Loc["Nav_Home"]);
         Assert.Equal("Light", vm.AvailableThemes[1]);
+        Assert.True(await TestSetup.WaitUntilAsync(() => Equals(themeBox.SelectedItem, "System default")));
         vm.SelectedLanguage = "Русский";
         Assert.Equal("Главная", vm.Loc["Nav_Home"]);
 
@@ -147,6 +154,7 @@ public class SettingsTests
             return s.Theme == "Dark" && s.Language == "Русский";
         }));
         vm.SelectedThemeIndex = 0;
+        window.Close();
     }
 }
 
