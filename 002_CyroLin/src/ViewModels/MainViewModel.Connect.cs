@@ -200,7 +200,13 @@ public partial class MainViewModel
         IsProtected = false;
         HasConnectivityWarning = false;
         ConnectionTime = "00:00:00";
-        ApplyDisconnectedTexts();
+        StatusText = _loc["Home_StatusDisconnected"];
+        ConnectButtonText = _loc["Home_ConnectVpn"];
+        TrayConnectionText = _loc["Tray_Connect"];
+        CurrentIp = _loc["Home_IpDefault"];
+        CurrentPing = _loc["Home_PingDefault"];
+        DownloadSpeed = _loc["Home_DownloadDefault"];
+        UploadSpeed = _loc["Home_UploadDefault"];
         PersistTrafficAsync().FireAndForget(nameof(PersistTrafficAsync));
     }
 

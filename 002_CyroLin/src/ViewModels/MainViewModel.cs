@@ -372,17 +372,6 @@ public partial class MainViewModel : ViewModelBase, IDisposable
         TrayConnectionText = _loc["Tray_Connect"];
     }
 
-    private void ApplyDisconnectedTexts()
-    {
-        StatusText = _loc["Home_StatusDisconnected"];
-        ConnectButtonText = _loc["Home_ConnectVpn"];
-        TrayConnectionText = _loc["Tray_Connect"];
-        CurrentIp = _loc["Home_IpDefault"];
-        CurrentPing = _loc["Home_PingDefault"];
-        DownloadSpeed = _loc["Home_DownloadDefault"];
-        UploadSpeed = _loc["Home_UploadDefault"];
-    }
-
     private void RefreshLocalizedTexts()
     {
         // Before startup finishes, only the tray and button texts are refreshed, so the loading
@@ -396,7 +385,13 @@ public partial class MainViewModel : ViewModelBase, IDisposable
 
         if (ConnectionStatus == ConnectionStatus.Disconnected)
         {
-            ApplyDisconnectedTexts();
+            StatusText = _loc["Home_StatusDisconnected"];
+            ConnectButtonText = _loc["Home_ConnectVpn"];
+            TrayConnectionText = _loc["Tray_Connect"];
+            CurrentIp = _loc["Home_IpDefault"];
+            CurrentPing = _loc["Home_PingDefault"];
+            DownloadSpeed = _loc["Home_DownloadDefault"];
+            UploadSpeed = _loc["Home_UploadDefault"];
         }
         else if (ConnectionStatus == ConnectionStatus.Connected)
         {
