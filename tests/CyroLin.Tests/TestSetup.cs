@@ -22,6 +22,8 @@ public static class TestSetup
     internal static void PointStorageAtTempFolder()
     {
         DebugHooks.DataRoot = DataRoot;
+        // The autostart entry goes under the tests' own folder, never into the user's ~/.config.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigHome);
         // The platform services as the desktop program registers them.
         App.PlatformServicesConfigurator = services =>
         {
@@ -32,6 +34,8 @@ public static class TestSetup
 
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+
+    public static string ConfigHome => Path.Combine(DataRoot, "config");
 
     public static string StorageDirectory => Path.Combine(DataRoot, "CyroLin");
 

@@ -85,15 +85,6 @@ public class SettingsTests
     [AvaloniaFact]
     public async Task Toggles_AreSaved_AndReachTheXrayService()
     {
-        // The view model reads the autostart state when it is made: point it at a temporary folder first.
-        var config = Directory.CreateTempSubdirectory("cyrolin-xdg").FullName;
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", config);
-        try { await TogglesAsync(config); }
-        finally { Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null); }
-    }
-
-    private static async Task TogglesAsync(string config)
-    {
         var (services, vm) = await TestSetup.MainAsync("http://127.0.0.1:9", Array.Empty<ServerInfo>());
         using var _ = services;
         var xray = services.GetRequiredService<IXrayService>();
@@ -111,7 +102,7 @@ public class SettingsTests
         vm.MinimizeOnConnect = true;
         vm.ConnectOnStart = true;
         vm.StartWithSystem = true;
-        var entry = Path.Combine(config, "autostart", "cyrolin.desktop");
+        var entry = Path.Combine(TestSetup.ConfigHome, "autostart", "cyrolin.desktop");
         Assert.True(await TestSetup.WaitUntilAsync(() => File.Exists(entry)));
         Assert.Contains("--autostart", await File.ReadAllTextAsync(entry));
         vm.StartWithSystem = false;
