@@ -56,6 +56,8 @@ public class DirectUpstreamTests
             app.Client.Shutdown(SocketShutdown.Send);
             await relay.WaitAsync(TimeSpan.FromSeconds(10));
             Assert.Equal(expected.Length, upstream.TotalBytesSent);
+            // The relay may return before the down copy has counted the bytes it wrote back.
+            Assert.True(SpinWait.SpinUntil(() => upstream.TotalBytesReceived >= expected.Length, TimeSpan.FromSeconds(10)));
             Assert.Equal(expected.Length, upstream.TotalBytesReceived);
             Assert.Equal("DIRECT", upstream.Name);
         }
