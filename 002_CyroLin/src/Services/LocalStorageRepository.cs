@@ -322,10 +322,11 @@ public class LocalStorageRepository : ILocalStorageRepository
 
     public void ClearAll()
     {
+        // Taken like an update, so a concurrent update or load cannot rewrite the file afterwards.
+        Lock.Wait();
         try
         {
-            // Resetting the flag allows the next save to create a new file; no lock is taken here,
-            // so a concurrent update can rewrite the file afterwards.
+            // Resetting the flag allows the next save to create a new file.
             _cache = null;
             _existingFileUnreadable = false;
             if (File.Exists(StorageFile))
@@ -334,6 +335,7 @@ public class LocalStorageRepository : ILocalStorageRepository
                 File.Delete(AgreementFile);
         }
         catch { }
+        finally { Lock.Release(); }
     }
 
     private async Task<CyroLinStorage> LoadStorageAsync(CancellationToken ct)
@@ -437,7 +439,6 @@ public class LocalStorageRepository : ILocalStorageRepository
             // After a successful write the file holds the current cache, so the guard is lifted.
             _existingFileUnreadable = false;
         }
-        catch { }
         finally
         {
             Lock.Release();

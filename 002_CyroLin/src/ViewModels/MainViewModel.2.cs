@@ -39,8 +39,9 @@ public partial class MainViewModel : ViewModelBase, IDisposable
                 await Task.Delay(intervalMs, ct);
                 if (_connectionStopwatch is not null)
                 {
-                    // The format shows hours modulo 24; a session past one day wraps back to 00.
-                    ConnectionTime = _connectionStopwatch.Elapsed.ToString(@"hh\:mm\:ss");
+                    // Hours keep counting past one day instead of wrapping back to 00.
+                    var elapsed = _connectionStopwatch.Elapsed;
+                    ConnectionTime = $"{(int)elapsed.TotalHours:00}:{elapsed:mm\\:ss}";
                 }
 
                 // Re-measure the connected server once a minute so the

@@ -23,10 +23,11 @@ public class ConnectTests
         VlessPort = 443,
     };
 
-    private static (AppleXrayService Xray, VpnHostStandIn Vpn, List<ConnectionStatus> Seen) Create(Func<CancellationToken, Task<bool>> probe)
+    private static (AppleXrayService Xray, VpnHostStandIn Vpn, List<ConnectionStatus> Seen) Create(
+        Func<CancellationToken, Task<bool>> probe, Func<TimeSpan, CancellationToken, Task>? delay = null)
     {
         var vpn = new VpnHostStandIn();
-        var xray = new AppleXrayService(vpn, probe, (_, _) => Task.FromResult("127.0.0.1"), (_, _) => Task.CompletedTask);
+        var xray = new AppleXrayService(vpn, probe, (_, _) => Task.FromResult("127.0.0.1"), delay ?? ((_, _) => Task.CompletedTask));
         var seen = new List<ConnectionStatus>();
         xray.OnStatusChanged += s => { lock (seen) seen.Add(s); };
         return (xray, vpn, seen);
@@ -51,6 +52,39 @@ public class ConnectTests
         await xray.DisconnectAsync();
         Assert.False(xray.IsConnected);
         Assert.Equal(AppleVpnStatus.Disconnected, vpn.Status);
+    }
+
+    [Fact]
+    public async Task ADisconnectDuringAReconnect_EndsDisconnected()
+    {
+        var wait = new TaskCompletionSource();
+        var (xray, vpn, seen) = Create(_ => Task.FromResult(true), (_, _) => wait.Task);
+        await xray.ConnectAsync(new ServerInfo { Id = "nl" }, new[] { Node("node1.example") });
+
+        vpn.SetStatus(AppleVpnStatus.Disconnected);
+        var disconnect = xray.DisconnectAsync();
+        wait.SetResult();
+        await disconnect;
+
+        Assert.Equal(new[] { ConnectionStatus.Reconnecting, ConnectionStatus.Disconnected }, seen.Skip(2));
+        Assert.False(xray.IsConnected);
+    }
+
+    [Fact]
+    public async Task SwitchingWhileConnected_ReportsConnectedAgain_AndAFailedSwitchLeavesItDisconnected()
+    {
+        var up = true;
+        var (xray, vpn, seen) = Create(_ => Task.FromResult(up));
+        await xray.ConnectAsync(new ServerInfo { Id = "nl" }, new[] { Node("node1.example") });
+        await xray.ConnectAsync(new ServerInfo { Id = "de" }, new[] { Node("node2.example") });
+
+        Assert.Equal(new[] { ConnectionStatus.Connecting, ConnectionStatus.Connected, ConnectionStatus.Connecting, ConnectionStatus.Connected }, seen);
+        Assert.Equal("node2.example", vpn.ServerAddress);
+
+        up = false;
+        await Assert.ThrowsAsync<InvalidOperationException>(
+            () => xray.ConnectAsync(new ServerInfo { Id = "fi" }, new[] { Node("node3.example") }));
+        Assert.False(xray.IsConnected);
     }
 
     [Fact]

@@ -102,6 +102,20 @@ public class StorageTests
     }
 
     [AvaloniaFact]
+    public async Task AFailedWrite_IsReportedToTheCaller()
+    {
+        using var services = await TestSetup.ServicesAsync();
+        var storage = services.GetRequiredService<ILocalStorageRepository>();
+        // The encrypted file is written through cyrolin.dat.tmp; a folder in its place makes the write fail.
+        var blocker = Directory.CreateDirectory(StorageFile + ".tmp");
+        try
+        {
+            await Assert.ThrowsAsync<UnauthorizedAccessException>(() => storage.SaveActivationKeyAsync("https://sub.example/key/lost"));
+        }
+        finally { blocker.Delete(); }
+    }
+
+    [AvaloniaFact]
     public async Task UnreadableFile_IsNotOverwritten()
     {
         (await TestSetup.ServicesAsync()).Dispose();

@@ -289,7 +289,8 @@ namespace CyroLin.Services.ShadowLink
                 while (!ct.IsCancellationRequested && _connected)
                 {
                     var frame = await ReceiveFrameAsync(ct);
-                    if (frame == null) break;
+                    // 服务端关闭或接收/解密出错：若非本端取消，即视为隧道已断开
+                    if (frame == null) { tunnelDiedRaised = !ct.IsCancellationRequested; break; }
 
                     if (frame.Type == FrameType.Heartbeat)
                     {

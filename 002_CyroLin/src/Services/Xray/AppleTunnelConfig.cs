@@ -274,13 +274,14 @@ public static class AppleTunnelConfig
 
     /// <summary>
     /// Only the shape is checked: exactly one slash, a parseable IPv4 or IPv6 address, and a prefix
-    /// from 0 to 128.
+    /// from 0 to 32 for IPv4 or to 128 for IPv6.
     /// </summary>
     static bool IsCidr(string s)
     {
         // A null input gives no parts and is rejected.
         var parts = s?.Split('/') ?? Array.Empty<string>();
-        return parts.Length == 2 && IPAddress.TryParse(parts[0], out _)
-            && int.TryParse(parts[1], out var bits) && bits is >= 0 and <= 128;
+        return parts.Length == 2 && IPAddress.TryParse(parts[0], out var address)
+            && int.TryParse(parts[1], out var bits)
+            && bits >= 0 && bits <= (address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork ? 32 : 128);
     }
 }

@@ -126,6 +126,9 @@ public sealed class AppleXrayService : IXrayService
             _userStopped = false;
             _lastServer = server;
             _lastCandidates = candidates;
+            // A switch away from a live tunnel starts as not connected: success raises Connected
+            // again, and a failure leaves IsConnected false.
+            _isConnected = false;
             OnStatusChanged?.Invoke(ConnectionStatus.Connecting);
 
             try
@@ -307,12 +310,13 @@ public sealed class AppleXrayService : IXrayService
                 foreach (var wait in ReconnectDelays)
                 {
                     // _userStopped is checked both before and after the wait, so a disconnect
-                    // during a wait ends the loop.
-                    if (_userStopped || _lastCandidates == null) return;
+                    // during a wait ends the loop. _isConnected is already false, so Disconnected
+                    // is raised here; the disconnect's own SetConnected(false) raises nothing.
+                    if (_userStopped || _lastCandidates == null) { OnStatusChanged?.Invoke(ConnectionStatus.Disconnected); return; }
                     // The token is None, so nothing cancels the wait. Only _userStopped stops the
                     // loop, between steps.
                     await _delay(wait, CancellationToken.None).ConfigureAwait(false);
-                    if (_userStopped) return;
+                    if (_userStopped) { OnStatusChanged?.Invoke(ConnectionStatus.Disconnected); return; }
                     try
                     {
                         await ConnectCoreAsync(_lastCandidates, CancellationToken.None).ConfigureAwait(false);
