@@ -6,7 +6,8 @@ namespace CyroLin.Tunnel;
 public static class TaskExtensions
 {
     /// <summary>
-    /// Fire-and-forget a task, observing any exception it faults with.
+    /// Fire-and-forget a task, observing any exception it faults with and reporting it, with its
+    /// context, as a trace error.
     /// </summary>
     public static void FireAndForget(this Task task, string context)
     {
@@ -20,6 +21,7 @@ public static class TaskExtensions
             var ex = t.Exception?.GetBaseException();
             if (ex != null)
             {
+                System.Diagnostics.Trace.TraceError($"{ctx}: {ex}");
             }
         }, context,
         TaskContinuationOptions.OnlyOnFaulted | TaskContinuationOptions.ExecuteSynchronously);

@@ -28,6 +28,8 @@ public partial class App : Application
     public override void Initialize()
     {
         AvaloniaXamlLoader.Load(this);
+        // Faults of fire-and-forget tasks are traced by the tunnel library; they land in the app log.
+        System.Diagnostics.Trace.Listeners.Add(new AppLogTraceListener());
         // Desktop gets the Fluent look, phones the Material one, both over Avalonia's FluentTheme.
         if (UiPlatform.IsDesktop)
         {

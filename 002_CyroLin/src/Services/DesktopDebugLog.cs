@@ -33,3 +33,12 @@ public static class DiagnosticSink
 {
     public static void Log(string message) => DesktopDebugLog.Write("Diag", message);
 }
+
+/// <summary>Trace errors of the tunnel library (faults of fire-and-forget tasks); they go to the same app log.</summary>
+public sealed class AppLogTraceListener : System.Diagnostics.TraceListener
+{
+    // A trace error first writes its source and level through Write; only the message line is kept.
+    public override void Write(string? message) { }
+
+    public override void WriteLine(string? message) => DesktopDebugLog.Write("Trace", message ?? "");
+}

@@ -125,11 +125,14 @@ public class DiagnosticLogTests
         var (services, vm) = await TestSetup.MainAsync(url, Array.Empty<ServerInfo>());
         using var __ = services;
         DesktopDebugLog.Write("Test", "a line for the bundle");
+        Task.FromException(new InvalidOperationException("a background fault")).FireAndForget("BackgroundJob");
 
         await using (var bundle = await services.GetRequiredService<IDiagnosticLogService>().CreateBundleAsync())
         {
             using var zip = ZipFile.OpenRead(bundle!.FilePath);
             Assert.Contains(zip.Entries, e => e.Name == "app.log");
+            using var log = new StreamReader(zip.Entries.First(e => e.Name == "app.log").Open());
+            Assert.Contains("BackgroundJob: System.InvalidOperationException: a background fault", await log.ReadToEndAsync());
         }
 
         await vm.SendDiagnosticLogsCommand.ExecuteAsync(null);
