@@ -105,14 +105,14 @@ public static class ClientHelloSniffer
         int end = r.Pos + extBytes;
         while (r.Pos + 4 <= end)
         {
-            if (!r.TryU16(out int type2) || !r.TryU16(out int len))
+            if (!r.TryU16(out int extensionType) || !r.TryU16(out int len))
                 return Short(complete);
 
             // An extension that runs past the buffer can only become whole once more bytes arrive.
             if (r.Pos + len > h.Length)
                 return Short(complete);
 
-            if (type2 == 0x0000)
+            if (extensionType == 0x0000)
             {
                 if (!ParseServerNameList(h.Slice(r.Pos, len), out string? sni))
                     return SniffVerdict.NotFound;
@@ -170,11 +170,11 @@ public static class ClientHelloSniffer
     /// Matches "host:" in any letter case, with nothing allowed before the colon.
     /// </summary>
     private static bool IsHostHeader(ReadOnlySpan<byte> line) =>
-        (line[0] == 0x48 || line[0] == 0x68) &&
-        (line[1] == 0x6F || line[1] == 0x4F) &&
-        (line[2] == 0x73 || line[2] == 0x53) &&
-        (line[3] == 0x74 || line[3] == 0x54) &&
-        line[4] == 0x3A;
+        (line[0] == 'H' || line[0] == 'h') &&
+        (line[1] == 'o' || line[1] == 'O') &&
+        (line[2] == 's' || line[2] == 'S') &&
+        (line[3] == 't' || line[3] == 'T') &&
+        line[4] == ':';
 
     // A dotted host name with at least one letter, so an IP literal or a path
     // fragment cannot read as one.

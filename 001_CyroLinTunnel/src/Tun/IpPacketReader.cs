@@ -61,11 +61,11 @@ public ref struct TcpHeaderReader
     public uint SeqNumber => BinaryPrimitives.ReadUInt32BigEndian(Raw.Slice(4));
     public uint AckNumber => BinaryPrimitives.ReadUInt32BigEndian(Raw.Slice(8));
     public int DataOffset => (Raw[12] >> 4 & 0x0F) * 4; // Header length in bytes
-    public bool Syn => (Raw[13] & 0x02) != 0;
-    public bool Ack => (Raw[13] & 0x10) != 0;
-    public bool Fin => (Raw[13] & 0x01) != 0;
-    public bool Rst => (Raw[13] & 0x04) != 0;
-    public bool Psh => (Raw[13] & 0x08) != 0;
+    public bool Syn => (Raw[13] & IpPacketBuilder.TcpFlagSyn) != 0;
+    public bool Ack => (Raw[13] & IpPacketBuilder.TcpFlagAck) != 0;
+    public bool Fin => (Raw[13] & IpPacketBuilder.TcpFlagFin) != 0;
+    public bool Rst => (Raw[13] & IpPacketBuilder.TcpFlagRst) != 0;
+    public bool Psh => (Raw[13] & IpPacketBuilder.TcpFlagPsh) != 0;
     public ushort WindowSize => BinaryPrimitives.ReadUInt16BigEndian(Raw.Slice(14));
 
     // TCP payload (after TCP header)
