@@ -1,20 +1,22 @@
 using System.Collections.ObjectModel;
+using System.Net.Sockets;
+using CommunityToolkit.Mvvm.ComponentModel;
 using CyroLin.Models;
 
 namespace CyroLin.ViewModels;
 
-public partial class MainViewModel : ViewModelBase, System.IDisposable
+public partial class MainViewModel : ViewModelBase, IDisposable
 {
-    private async System.Threading.Tasks.Task<NetworkStatus> ResolveNetworkStateAsync(
-        System.Threading.Tasks.Task<NetworkStatus> probe, System.Threading.CancellationToken ct)
+    private async Task<NetworkStatus> ResolveNetworkStateAsync(
+        Task<NetworkStatus> probe, CancellationToken ct)
     {
         try
         {
             if (!probe.IsCompleted)
             {
-                using var waitCts = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(ct);
-                await System.Threading.Tasks.Task.WhenAny(probe,
-                    System.Threading.Tasks.Task.Delay(NetworkProbeWait, waitCts.Token));
+                using var waitCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                await Task.WhenAny(probe,
+                    Task.Delay(NetworkProbeWait, waitCts.Token));
                 waitCts.Cancel();
             }
             if (probe.IsCompletedSuccessfully)
@@ -23,7 +25,7 @@ public partial class MainViewModel : ViewModelBase, System.IDisposable
                 return probe.Result;
             }
         }
-        catch (System.OperationCanceledException) when (ct.IsCancellationRequested)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
             throw;
         }
@@ -32,38 +34,35 @@ public partial class MainViewModel : ViewModelBase, System.IDisposable
         DebugLog($"[Connect] Пробник сети не успел ответить — беру последний известный статус: {last}");
         return last;
     }
-    private static System.Collections.Generic.List<CyroLin.Models.ServerConnectionInfo> OrderCandidates(
-        System.Collections.Generic.List<CyroLin.Models.ServerConnectionInfo> batch,
-        CyroLin.Models.LastGoodNodeEntry? lastGood,
-        System.Collections.Generic.IReadOnlyCollection<string> recentlyFailed)
+    private static List<ServerConnectionInfo> OrderCandidates(
+        List<ServerConnectionInfo> batch,
+        LastGoodNodeEntry? lastGood,
+        IReadOnlyCollection<string> recentlyFailed)
     {
         if (batch.Count < 2)
         {
             return batch;
         }
-        string? preferHost = lastGood != null && (System.DateTime.UtcNow - lastGood.SucceededAt).TotalDays <= 7.0
+        string? preferHost = lastGood != null && (DateTime.UtcNow - lastGood.SucceededAt).TotalDays <= 7.0
             ? lastGood.Host
             : null;
         if (preferHost == null && recentlyFailed.Count == 0)
         {
             return batch;
         }
-        return System.Linq.Enumerable.ToList(System.Linq.Enumerable.ThenByDescending(System.Linq.Enumerable.OrderBy(batch, delegate (CyroLin.Models.ServerConnectionInfo c)
-        {
-            return (!System.Linq.Enumerable.Contains(recentlyFailed, c.Host)) ? 0 : 1;
-        }), delegate (CyroLin.Models.ServerConnectionInfo c)
-        {
-            return c.Host == preferHost;
-        }));
+        return batch
+            .OrderBy(c => recentlyFailed.Contains(c.Host) ? 1 : 0)
+            .ThenByDescending(c => c.Host == preferHost)
+            .ToList();
     }
-    private async System.Threading.Tasks.Task CacheConnectionInfoAsync(CyroLin.Models.ServerConnectionInfo info, string serverId)
+    private async Task CacheConnectionInfoAsync(ServerConnectionInfo info, string serverId)
     {
         try
         {
-            CachedConnectionEntry cachedEntry = new CachedConnectionEntry
+            var cachedEntry = new CachedConnectionEntry
             {
                 ServerId = serverId,
-                CachedAt = System.DateTime.UtcNow,
+                CachedAt = DateTime.UtcNow,
                 Region = info.Region,
                 Host = info.Host,
                 Port = info.Port,
@@ -89,14 +88,14 @@ public partial class MainViewModel : ViewModelBase, System.IDisposable
             };
             await _storage.SaveCachedConnectionAsync(cachedEntry);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             DebugLog("[Cache] Failed to save connection info: " + ex.Message);
         }
     }
-    private static CyroLin.Models.ServerConnectionInfo CachedEntryToConnectionInfo(CyroLin.Models.CachedConnectionEntry cached)
+    private static ServerConnectionInfo CachedEntryToConnectionInfo(CachedConnectionEntry cached)
     {
-        return new CyroLin.Models.ServerConnectionInfo
+        return new ServerConnectionInfo
         {
             Host = cached.Host,
             Port = cached.Port,
@@ -113,7 +112,7 @@ public partial class MainViewModel : ViewModelBase, System.IDisposable
             RealityShortId = cached.RealityShortId,
             RealitySni = cached.RealitySni,
             VlessUuid = cached.VlessUuid,
-            VlessPort = ((cached.VlessPort > 0) ? cached.VlessPort : 443),
+            VlessPort = cached.VlessPort > 0 ? cached.VlessPort : 443,
             VlessPortAlt = cached.VlessPortAlt,
             WsTlsHost = cached.WsTlsHost,
             WsTlsPort = cached.WsTlsPort,
@@ -122,25 +121,25 @@ public partial class MainViewModel : ViewModelBase, System.IDisposable
             BridgePort = cached.BridgePort
         };
     }
-    private static bool IsMasterUnreachable(System.Exception ex)
+    private static bool IsMasterUnreachable(Exception ex)
     {
-        if (ex is System.Net.Http.HttpRequestException)
+        if (ex is HttpRequestException)
         {
             return true;
         }
-        if (ex is System.Threading.Tasks.TaskCanceledException)
+        if (ex is TaskCanceledException)
         {
             return true;
         }
-        if (ex is System.Net.Sockets.SocketException)
+        if (ex is SocketException)
         {
             return true;
         }
-        if (ex is System.IO.IOException)
+        if (ex is IOException)
         {
             return true;
         }
-        if (ex is System.OperationCanceledException ex2 && ex2.Message.Contains("cancel", System.StringComparison.OrdinalIgnoreCase))
+        if (ex is OperationCanceledException canceled && canceled.Message.Contains("cancel", StringComparison.OrdinalIgnoreCase))
         {
             return true;
         }
@@ -148,7 +147,7 @@ public partial class MainViewModel : ViewModelBase, System.IDisposable
     }
     private void ApplyDemoState()
     {
-        ObservableCollection<ServerInfo> observableCollection = new ObservableCollection<ServerInfo>
+        var servers = new ObservableCollection<ServerInfo>
         {
             new ServerInfo
             {
@@ -199,16 +198,16 @@ public partial class MainViewModel : ViewModelBase, System.IDisposable
                 Ping = 283
             }
         };
-        Servers = observableCollection;
-        FilteredServers = new ObservableCollection<ServerInfo>(observableCollection);
+        Servers = servers;
+        FilteredServers = new ObservableCollection<ServerInfo>(servers);
         ServersLoaded = true;
         IsLicenseActivated = true;
         IsStartupInitializationComplete = true;
         NetworkStatus = NetworkStatus.Online;
-        ServerInfo serverInfo = observableCollection[0];
-        SelectedServer = serverInfo;
-        CurrentServerName = serverInfo.Name;
-        CurrentServerFlag = serverInfo.CountryCode;
+        var first = servers[0];
+        SelectedServer = first;
+        CurrentServerName = first.Name;
+        CurrentServerFlag = first.CountryCode;
         CurrentPing = _loc["Home_Quality_Excellent"];
         _startWithSystem = true;
         _connectOnStart = true;
@@ -216,7 +215,7 @@ public partial class MainViewModel : ViewModelBase, System.IDisposable
         LicenseStatusText = _loc["License_Active"];
         LicenseTypeText = _loc["License_TypePermanent"];
         LicenseRemainingText = string.Format(_loc["License_DaysLeft"], 23);
-        LicenseRemainingFraction = 0.7666666666666667;
+        LicenseRemainingFraction = 23 / 30.0;
         LicenseExpiresText = string.Format(_loc["License_Until"], "22.11.2026");
         LicenseDevicesText = string.Format(_loc["License_DevicesFormat"], 1, 3);
         SubscriptionStatusText = string.Format(_loc["Sub_DaysFormat"], 23);
@@ -248,33 +247,32 @@ public partial class MainViewModel : ViewModelBase, System.IDisposable
         int? startTab = DebugHooks.StartTab;
         if (startTab.HasValue)
         {
-            int num = startTab.GetValueOrDefault();
-            SelectedTabIndex = num;
+            SelectedTabIndex = startTab.Value;
         }
     }
 
-	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-	private int _selectedTabIndex;
+    [ObservableProperty]
+    private int _selectedTabIndex;
 
-	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-	private bool _isStartupInitializationComplete;
+    [ObservableProperty]
+    private bool _isStartupInitializationComplete;
 
-	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-	[CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(ShowFullyProtected))]
-	[CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(ShowLatestVersion))]
-	private bool _isProtected;
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ShowFullyProtected))]
+    [NotifyPropertyChangedFor(nameof(ShowLatestVersion))]
+    private bool _isProtected;
 
-	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-	[CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(ShowFullyProtected))]
-	[CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(ShowConnectivityWarning))]
-	private bool _hasConnectivityWarning;
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ShowFullyProtected))]
+    [NotifyPropertyChangedFor(nameof(ShowConnectivityWarning))]
+    private bool _hasConnectivityWarning;
 
-	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-	private bool _showServerSwitchConfirm;
+    [ObservableProperty]
+    private bool _showServerSwitchConfirm;
 
-	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-	private bool _serversLoaded;
+    [ObservableProperty]
+    private bool _serversLoaded;
 
-	[CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-	private bool _isLicenseActivated;
+    [ObservableProperty]
+    private bool _isLicenseActivated;
 }

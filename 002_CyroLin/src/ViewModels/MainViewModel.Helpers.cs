@@ -8,10 +8,10 @@ namespace CyroLin.ViewModels
     {
         private static readonly TimeSpan PingFreshness = TimeSpan.FromSeconds(60);
 
-        private static readonly IBrush _brushOnline = new SolidColorBrush(Avalonia.Media.Color.Parse("#FF00E676"));
-        private static readonly IBrush _brushRestricted = new SolidColorBrush(Avalonia.Media.Color.Parse("#FFFFFFFF"));
-        private static readonly IBrush _brushOffline = new SolidColorBrush(Avalonia.Media.Color.Parse("#FFFF5252"));
-        private static readonly IBrush _brushUnknown = new SolidColorBrush(Avalonia.Media.Color.Parse("#99FFFFFF"));
+        private static readonly IBrush _brushOnline = new SolidColorBrush(Color.Parse("#FF00E676"));
+        private static readonly IBrush _brushRestricted = new SolidColorBrush(Color.Parse("#FFFFFFFF"));
+        private static readonly IBrush _brushOffline = new SolidColorBrush(Color.Parse("#FFFF5252"));
+        private static readonly IBrush _brushUnknown = new SolidColorBrush(Color.Parse("#99FFFFFF"));
 
 
         private static readonly string[] ThemeValues = ["", "Light", "Dark"];

@@ -26,9 +26,9 @@ namespace CyroLin.ViewModels
         /// 3. If both fail, use cached connection info (7-day TTL).
         /// Returns (infos, usedCachedPeer): multiple peers if master returned servers[] list.
         /// </summary>
-        private async Task<(System.Collections.Generic.List<ServerConnectionInfo> infos, bool usedCachedPeer)> ObtainConnectionInfoAsync(
+        private async Task<(List<ServerConnectionInfo> infos, bool usedCachedPeer)> ObtainConnectionInfoAsync(
             string masterUrl, string accessKey, string serverId,
-            System.Collections.Generic.IReadOnlyCollection<string>? excludeHosts,
+            IReadOnlyCollection<string>? excludeHosts,
             CancellationToken token)
         {
             // MODE 1: Direct HTTPS to the master server (happy path)
@@ -108,7 +108,7 @@ namespace CyroLin.ViewModels
                     // a matching id.
                     var cachedResult = await UseCachedConnectionOrThrowAsync(serverId, token,
                         "Мастер-сервер недоступен. Кэш параметров подключения пуст — подключитесь хотя бы один раз через доступную сеть.");
-                    return (new System.Collections.Generic.List<ServerConnectionInfo> { cachedResult }, true);
+                    return (new List<ServerConnectionInfo> { cachedResult }, true);
                 }
                 catch (Exception ex) when (IsTransientServerError(ex))
                 {
@@ -141,7 +141,7 @@ namespace CyroLin.ViewModels
                 (DateTime.UtcNow - cached.CachedAt).TotalDays <= 7)
             {
                 DebugLog($"[Cached] server-error fallback, cache from {cached.CachedAt:dd.MM.yyyy HH:mm}");
-                return (new System.Collections.Generic.List<ServerConnectionInfo> { CachedEntryToConnectionInfo(cached) }, true);
+                return (new List<ServerConnectionInfo> { CachedEntryToConnectionInfo(cached) }, true);
             }
 
             // lastServerErr is null only when the loop ran no attempt or was cancelled before one
@@ -200,9 +200,9 @@ namespace CyroLin.ViewModels
         /// (a bridge or the partner client). A 403 with a known reason becomes a specific error;
         /// any other failure status becomes a generic "API error {code}: {body}".
         /// </summary>
-        private async Task<System.Collections.Generic.List<ServerConnectionInfo>> FetchConnectionInfoWithClientAsync(
+        private async Task<List<ServerConnectionInfo>> FetchConnectionInfoWithClientAsync(
             HttpClient client, string effectiveKey, string masterUrl, string serverId, CancellationToken ct,
-            System.Collections.Generic.IReadOnlyCollection<string>? excludeHosts = null,
+            IReadOnlyCollection<string>? excludeHosts = null,
             bool needPartner = false)
         {
             // Set or refresh auth header on the client's default headers (same client object is
@@ -224,7 +224,7 @@ namespace CyroLin.ViewModels
                 need_partner = needPartner,
             };
 
-            var json = System.Text.Json.JsonSerializer.Serialize(payload);
+            var json = JsonSerializer.Serialize(payload);
             // The base URL is trimmed so that a master URL with or without a trailing slash yields
             // a single slash before /api.
             var response = await client.PostAsync(
@@ -280,7 +280,7 @@ namespace CyroLin.ViewModels
 
         /// <summary>Parses a /connect response body into 1..N candidates. Shared by the master-direct,
         /// bridge-bootstrap, and partner-bootstrap paths so all three see the exact same payload shape.</summary>
-        private System.Collections.Generic.List<ServerConnectionInfo> ParseConnectResponse(string json)
+        private List<ServerConnectionInfo> ParseConnectResponse(string json)
         {
             using var doc = JsonDocument.Parse(json);
             var root = doc.RootElement;
@@ -295,7 +295,7 @@ namespace CyroLin.ViewModels
             }
 
             // Check for multiple servers first (nodes subscription); fallback to single server for backward compat.
-            var candidates = new System.Collections.Generic.List<ServerConnectionInfo>();
+            var candidates = new List<ServerConnectionInfo>();
 
             // A servers key that is not an array is ignored, and the single server field is used
             // instead.
@@ -317,7 +317,7 @@ namespace CyroLin.ViewModels
 
             // Remember bridges on the full candidate set so the next /connect's bootstrap step can already
             // try them.
-            var knownBridges = new System.Collections.Generic.List<string>();
+            var knownBridges = new List<string>();
             foreach (var c in candidates)
             {
                 // Candidates with no bridge host or with a non-positive port contribute nothing.
@@ -381,7 +381,7 @@ namespace CyroLin.ViewModels
         /// Fills every candidate's <see cref="ServerConnectionInfo.PartnerServers"/> from the partner config
         /// that arrived in this connect's own response, falling back to the cached copy from
         /// an earlier one (survives restart).</summary>
-        private async Task FillPartnerBypassAsync(System.Collections.Generic.List<ServerConnectionInfo> candidates, CancellationToken ct)
+        private async Task FillPartnerBypassAsync(List<ServerConnectionInfo> candidates, CancellationToken ct)
         {
             if (candidates.Count == 0) return;
 
@@ -421,9 +421,9 @@ namespace CyroLin.ViewModels
         /// <summary>Union of what we already know about bridge addresses: the Directory list plus bridges
         /// from the last /connect response. Used by <see cref="FillBridgeFromDirectory"/> for ws_tls nodes
         /// and by <see cref="TryFetchConnectInfoViaBridgeAsync"/> for the /connect bootstrap.</summary>
-        private System.Collections.Generic.List<string> CollectKnownBridges(AppState appState)
+        private List<string> CollectKnownBridges(AppState appState)
         {
-            var bridges = new System.Collections.Generic.List<string>();
+            var bridges = new List<string>();
             if (appState.DirectoryBridges is { Count: > 0 })
                 bridges.AddRange(appState.DirectoryBridges);
             foreach (var b in _lastKnownBridges)
@@ -434,9 +434,9 @@ namespace CyroLin.ViewModels
         /// <summary>Bootstraps /connect through known bridges when master can't be reached directly:
         /// connects to each bridge's host:port without a proxy and sends the same /connect request,
         /// within one overall time budget.</summary>
-        private async Task<System.Collections.Generic.List<ServerConnectionInfo>?> TryFetchConnectInfoViaBridgeAsync(
+        private async Task<List<ServerConnectionInfo>?> TryFetchConnectInfoViaBridgeAsync(
             string masterUrl, string accessKey, string serverId,
-            System.Collections.Generic.IReadOnlyCollection<string>? excludeHosts,
+            IReadOnlyCollection<string>? excludeHosts,
             CancellationToken ct)
         {
             // BOOTSTRAP: Directory list plus the bridges from the last /connect.
@@ -483,7 +483,7 @@ namespace CyroLin.ViewModels
                     {
                         UseProxy = false,
                         ConnectCallback = (_, cbToken) => MasterDirectSocket.ConnectAsync(
-                            new System.Net.DnsEndPoint(bridgeHost, bridgePort), cbToken),
+                            new DnsEndPoint(bridgeHost, bridgePort), cbToken),
                     };
                     using var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(9) };
                     var infos = await FetchConnectionInfoWithClientAsync(client, effectiveKey, masterUrl, serverId,
@@ -509,9 +509,9 @@ namespace CyroLin.ViewModels
         /// <summary>Third bootstrap path for /connect, after direct HTTPS and bridges have failed: collects
         /// partner servers and sends /connect through a client routed via them. Refusals that reached the
         /// API are rethrown; any other failure is logged and yields null.</summary>
-        private async Task<System.Collections.Generic.List<ServerConnectionInfo>?> TryFetchConnectInfoViaPartnerAsync(
+        private async Task<List<ServerConnectionInfo>?> TryFetchConnectInfoViaPartnerAsync(
             string masterUrl, string accessKey, string serverId,
-            System.Collections.Generic.IReadOnlyCollection<string>? excludeHosts,
+            IReadOnlyCollection<string>? excludeHosts,
             CancellationToken ct)
         {
             try
@@ -560,7 +560,7 @@ namespace CyroLin.ViewModels
         }
 
         /// <summary>Adds every known bridge address as a spare bridge to each ws_tls candidate.</summary>
-        private void FillBridgeFromDirectory(System.Collections.Generic.List<ServerConnectionInfo> candidates, AppState appState)
+        private void FillBridgeFromDirectory(List<ServerConnectionInfo> candidates, AppState appState)
         {
             if (candidates.Count == 0) return;
 
