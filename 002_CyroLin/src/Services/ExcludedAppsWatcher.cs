@@ -8,26 +8,26 @@ namespace CyroLin.Services;
 /// Два источника: меняется сам список (правка путей, обновление) и на устройстве
 /// появляется приложение оттуда, которого в двигателе ещё нет.
 /// </summary>
-public sealed class ExcludedAppsWatcher : System.IDisposable
+public sealed class ExcludedAppsWatcher : IDisposable
 {
-    private readonly System.Func<IReadOnlyCollection<string>> _applied;
-    private readonly System.Func<IReadOnlyCollection<string>> _current;
-    private readonly System.Action<string> _rebuild;
+    private readonly Func<IReadOnlyCollection<string>> _applied;
+    private readonly Func<IReadOnlyCollection<string>> _current;
+    private readonly Action<string> _rebuild;
     private readonly bool _subscribed;
 
     /// <param name="applied">пакеты, с которыми собран текущий двигатель</param>
     /// <param name="current">пакеты из списка прямо сейчас</param>
     /// <param name="rebuild">пересобрать и перезапустить с указанием причины</param>
     public ExcludedAppsWatcher(
-        System.Func<IReadOnlyCollection<string>> applied,
-        System.Func<IReadOnlyCollection<string>> current,
-        System.Action<string> rebuild,
+        Func<IReadOnlyCollection<string>> applied,
+        Func<IReadOnlyCollection<string>> current,
+        Action<string> rebuild,
         bool watchList = true)
     {
         // Checked here so later calls never hit a null delegate.
-        _applied = applied ?? throw new System.ArgumentNullException(nameof(applied));
-        _current = current ?? throw new System.ArgumentNullException(nameof(current));
-        _rebuild = rebuild ?? throw new System.ArgumentNullException(nameof(rebuild));
+        _applied = applied ?? throw new ArgumentNullException(nameof(applied));
+        _current = current ?? throw new ArgumentNullException(nameof(current));
+        _rebuild = rebuild ?? throw new ArgumentNullException(nameof(rebuild));
 
         if (watchList)
         {
@@ -85,10 +85,10 @@ public sealed class ExcludedAppsWatcher : System.IDisposable
     /// a", "a", ""] becomes {"a"}. Comparison is ordinal, so case differences still count as a
     /// change.
     /// </summary>
-    private static System.Collections.Generic.HashSet<string> Normalize(IEnumerable<string> list)
+    private static HashSet<string> Normalize(IEnumerable<string> list)
         => new(
-            (list ?? System.Array.Empty<string>())
+            (list ?? Array.Empty<string>())
                 .Select(p => p?.Trim() ?? string.Empty)
                 .Where(p => p.Length > 0),
-            System.StringComparer.Ordinal);
+            StringComparer.Ordinal);
 }

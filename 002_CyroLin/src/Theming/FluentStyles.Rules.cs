@@ -19,7 +19,7 @@ namespace CyroLin.Theming;
 /// banners and chips with status variants, buttons, navigation items, caption buttons and inputs.
 /// All colours and fonts are looked up as dynamic theme resources.
 /// </summary>
-public partial class FluentStyles : Avalonia.Styling.Styles
+public partial class FluentStyles : Styles
 {
     /// <summary>
     /// Rules are added in this order. When two selectors are equally specific, the one added later

@@ -8,7 +8,7 @@ namespace CyroLin.Theming
     {
         public FluentStyles()
         {
-            // The styles are built in code (FluentStyles.axaml.cs); there is no paired markup.
+            // The styles are built in code (FluentStyles.Rules.cs); there is no paired markup.
             BuildStyles(this);
         }
     }

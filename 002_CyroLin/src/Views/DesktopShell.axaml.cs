@@ -9,10 +9,9 @@ namespace CyroLin.Views
             InitializeComponent(true);
             SizeChanged += (_, e) =>
             {
-                var navPane = this.FindControl<DockPanel>("NavPane");
                 bool compact = e.NewSize.Width < 860;
-                navPane!.Width = compact ? 52 : 232;
-                navPane.Classes.Set("compact", compact);
+                NavPane.Width = compact ? 52 : 232;
+                NavPane.Classes.Set("compact", compact);
             };
         }
     }

@@ -400,6 +400,6 @@ public sealed class AppleXrayService : IXrayService
         var address = (await Dns.GetHostAddressesAsync(host, ct).ConfigureAwait(false))
             .FirstOrDefault(a => a.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork);
         // A host that has only IPv6 addresses fails here.
-        return address?.ToString() ?? throw new System.Net.Sockets.SocketException(11001);
+        return address?.ToString() ?? throw new System.Net.Sockets.SocketException((int)System.Net.Sockets.SocketError.HostNotFound);
     }
 }
