@@ -3,12 +3,14 @@ using System.IO;
 using System.IO.Pipes;
 using System.Net.Http.Json;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Avalonia;
 using Microsoft.Extensions.DependencyInjection;
 using CyroLin.Services;
+using CyroLin.Services.Xray;
 using CyroLin.Tunnel.Tun;
 using CyroLin.ViewModels;
 
@@ -32,7 +34,7 @@ internal sealed class Program
             App.PlatformServicesConfigurator = services =>
             {
                 services.AddSingleton<INotificationService, DesktopNotificationService>();
-                services.AddSingleton<CyroLin.Services.Xray.IAppleVpnController, VpnHostStandIn>();
+                services.AddSingleton<IAppleVpnController, VpnHostStandIn>();
             };
             BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
             return;
@@ -68,16 +70,16 @@ internal sealed class Program
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
                 // CurrentUser scope means only the same Windows user can unwrap the key.
-                CyroLin.Services.StorageEncryption.ProtectKey = key =>
-                    System.Security.Cryptography.ProtectedData.Protect(key, null, System.Security.Cryptography.DataProtectionScope.CurrentUser);
-                CyroLin.Services.StorageEncryption.UnprotectKey = wrapped =>
-                    System.Security.Cryptography.ProtectedData.Unprotect(wrapped, null, System.Security.Cryptography.DataProtectionScope.CurrentUser);
+                StorageEncryption.ProtectKey = key =>
+                    ProtectedData.Protect(key, null, DataProtectionScope.CurrentUser);
+                StorageEncryption.UnprotectKey = wrapped =>
+                    ProtectedData.Unprotect(wrapped, null, DataProtectionScope.CurrentUser);
             }
 
             App.PlatformServicesConfigurator = services =>
             {
                 services.AddSingleton<INotificationService, DesktopNotificationService>();
-                services.AddSingleton<CyroLin.Services.Xray.IAppleVpnController, VpnHostStandIn>();
+                services.AddSingleton<IAppleVpnController, VpnHostStandIn>();
             };
             BuildAvaloniaApp()
                 .StartWithClassicDesktopLifetime(args);
