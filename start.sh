@@ -15,4 +15,4 @@ dotnet run --no-build --project stubs/MasterStub -- --port "$port" &
 master=$!
 trap 'kill $master 2>/dev/null' EXIT
 
-CYROLIN_DATA_ROOT="$data" xvfb-run -a -s "-screen 0 1280x800x24" dotnet run --no-build --project 003_CyroLinDesktop
+CYROLIN_DATA_ROOT="$data" xvfb-run -a -s "-screen 0 1280x800x24" dotnet run --no-build --project CyroLin.Desktop
