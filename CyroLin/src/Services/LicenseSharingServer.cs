@@ -21,7 +21,7 @@ namespace CyroLin.Services;
 /// - UDP discovery only answers with a presence message.
 ///
 /// Windows Firewall:
-/// - Punches inbound UDP 19876 and TCP 19877 so TV clients can reach PC2
+/// - Punches inbound UDP 19876 and TCP 19877 so TV clients can reach this PC
 ///   from the local network.
 /// </summary>
 public class LicenseSharingServer : IDisposable
